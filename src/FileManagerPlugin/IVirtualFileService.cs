@@ -1,7 +1,7 @@
 using ModuleShared;
 using System.Collections.Generic;
 using System.IO;
-using WebMethods;
+using static FileManagerPlugin.WebMethods;
 
 namespace FileManagerPlugin
 {

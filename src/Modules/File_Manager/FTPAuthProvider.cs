@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
-using WebMethods;
+using static FileManagerPlugin.WebMethods;
 using GSMyAdmin.Authentication;
 using ModuleShared;
 using Rebex.Net.Servers;

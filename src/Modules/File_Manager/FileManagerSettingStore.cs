@@ -2,7 +2,7 @@ using ModuleShared;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Net;
-using WebMethods;
+using static FileManagerPlugin.WebMethods;
 
 namespace FileManagerPlugin
 {

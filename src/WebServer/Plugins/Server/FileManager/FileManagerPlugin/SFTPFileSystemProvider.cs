@@ -4,7 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using WebMethods;
+using static FileManagerPlugin.WebMethods;
 
 namespace FileManagerPlugin
 {
