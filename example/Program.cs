@@ -20,7 +20,8 @@ if (args.Length < 3)
 var log = new ConsoleLogger();
 var features = new FeatureManager();
 var auth = new InternalAuthenticationProvider("users.json");
-var plugin = new PluginMain(log, new ConfigSerializer("."), new PlatformInfo(), new RunningTasksManager(log), new ApplicationWrapper(args[0]),
+var tasks = new RunningTasksManager(log);
+var plugin = new PluginMain(log, new ConfigSerializer("."), new PlatformInfo(), tasks, new ApplicationWrapper(args[0]),
     features, auth, new SessionInjector(), new AMPInstanceInfo(), new ConsoleAuditLog());
 plugin.Init(out var api);
 plugin.PostInit();
@@ -67,6 +68,9 @@ while ((line = Console.ReadLine()) != null)
     }
 }
 
+// At the end of the input, the running tasks (archives, downloads) finish before the host ends.
+lock (tasks.Tasks)
+    Task.WaitAll(tasks.Tasks.Select(t => t.WaitForCompletionAsync()).ToArray());
 return 0;
 
 // Calls an API method as the panel does: its required permission and non-empty arguments first, then by parameter name.

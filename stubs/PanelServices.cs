@@ -85,9 +85,14 @@ namespace ModuleShared
             _log = Log;
         }
 
+        /// <summary>Every task made, running or ended.</summary>
+        public List<RunningTask> Tasks { get; } = new List<RunningTask>();
+
         public RunningTask CreateTask(string Name, string Description)
         {
             var task = new RunningTask { Name = Name, Description = Description };
+            lock (Tasks)
+                Tasks.Add(task);
             task.WaitForCompletionAsync().ContinueWith(_ =>
                 _log.Info($"Task '{Name}' ({Description}) ended: {task.State}{(task.Reason == null ? "" : $" ({task.Reason})")}"));
             return task;

@@ -359,6 +359,11 @@ namespace FileManagerPlugin
                         }
                     }
 
+                    if (_settings.Security.OnlyExtractUploadableExtensionsFromArchives)
+                    {
+                        zip.RemoveEntries(zip.Entries.Where(z => !z.IsDirectory && (Path.GetExtension(z.FileName) is var ext && ext.Length > 0 ? !CanUploadExtension(ext) : _settings.Security.RestrictUploadExtensions)).ToList());
+                    }
+
                     zip.ExtractProgress += OnExtractProgress;
                     zip.ZipError += Zip_ZipError;
                     zip.ZipErrorAction = Ionic.Zip.ZipErrorAction.InvokeErrorEvent;
