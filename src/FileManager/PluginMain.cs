@@ -224,6 +224,25 @@ namespace FileManagerPlugin
 
         private int HandleCat(string[] args, Rebex.Net.Servers.SshConsole info, Rebex.Net.Servers.ServerSession session)
         {
+            if (!(session.Context is IWebSession ws))
+                return -1;
+            if (!ws.HasPermission(WebMethods.FileManagerPermissions.DownloadFiles))
+                return -1;
+
+            if (args.Length < 1)
+            {
+                info.WriteLine("Filename required.");
+                return 1;
+            }
+
+            var file = vfs.GetFile(Path.Combine(info.CurrentPath.Substring(1), args.FirstOrDefault()));
+            if (file?.Exists != true)
+            {
+                info.WriteLine("No such file.");
+                return 1;
+            }
+
+            info.WriteLine(File.ReadAllText(file.FullName));
             return 0;
         }
 
@@ -241,7 +260,7 @@ namespace FileManagerPlugin
                 return 1;
             }
 
-            var fileName = info.CurrentPath.Substring(1) + '/' + args.FirstOrDefault();
+            var fileName = Path.Combine(info.CurrentPath.Substring(1), args.FirstOrDefault());
             var dest = info.CurrentPath.Substring(1);
             var t = vfs.ExtractArchive(fileName, dest);
 
@@ -282,7 +301,7 @@ namespace FileManagerPlugin
                 return 1;
             }
 
-            var fileName = info.CurrentPath.Substring(1) + '/' + uri.Segments.LastOrDefault();
+            var fileName = Path.Combine(info.CurrentPath.Substring(1), uri.Segments.LastOrDefault());
             var file = vfs.GetFile(fileName);
             if (file == null)
             {
@@ -308,7 +327,7 @@ namespace FileManagerPlugin
                 return 1;
             }
 
-            var file = vfs.GetFile(info.CurrentPath.Substring(1) + '/' + args.FirstOrDefault());
+            var file = vfs.GetFile(Path.Combine(info.CurrentPath.Substring(1), args.FirstOrDefault()));
             if (file == null)
             {
                 info.WriteLine("No such file.");
