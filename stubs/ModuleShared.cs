@@ -152,13 +152,7 @@ namespace ModuleShared
 
         public JSONMethodAttribute(string Description, string ReturnDescription)
         {
-            this.Description = Description;
-            this.ReturnDescription = ReturnDescription;
         }
-
-        public string Description { get; }
-
-        public string ReturnDescription { get; }
     }
 
     [AttributeUsage(AttributeTargets.Method)]
@@ -192,10 +186,7 @@ namespace ModuleShared
     {
         public OptionalPermissionsAttribute(object Permission)
         {
-            this.Permission = (Enum)Permission;
         }
-
-        public Enum Permission { get; }
     }
 
     [AttributeUsage(AttributeTargets.Parameter)]
@@ -208,38 +199,21 @@ namespace ModuleShared
     {
         public ParameterDescriptionAttribute(string Description)
         {
-            this.Description = Description;
         }
-
-        public string Description { get; }
     }
 
+    // The setting attributes below describe a setting to the panel's settings page, which isn't had here.
     [AttributeUsage(AttributeTargets.Field)]
     public class WebSettingAttribute : Attribute
     {
         public WebSettingAttribute(string Name, string Description)
         {
-            this.Name = Name;
-            this.Description = Description;
         }
 
         public WebSettingAttribute(string Name, string Description, bool RequiresRestart, string Suffix, string Tag, string Placeholder,
-            bool Hidden, string EnumValues, string Pattern, string Category) : this(Name, Description)
+            bool Hidden, string EnumValues, string Pattern, string Category)
         {
-            this.RequiresRestart = RequiresRestart;
-            this.Tag = Tag;
-            this.Hidden = Hidden;
         }
-
-        public string Name { get; }
-
-        public string Description { get; }
-
-        public bool RequiresRestart { get; }
-
-        public string Tag { get; }
-
-        public bool Hidden { get; }
     }
 
     [AttributeUsage(AttributeTargets.Field)]
@@ -247,13 +221,7 @@ namespace ModuleShared
     {
         public DictionaryExtendedAttributesAttribute(string KeyName, string ValueName, string KeyPlaceholder, string ValuePlaceholder)
         {
-            this.KeyName = KeyName;
-            this.ValueName = ValueName;
         }
-
-        public string KeyName { get; }
-
-        public string ValueName { get; }
     }
 
     [AttributeUsage(AttributeTargets.Field)]
@@ -261,16 +229,7 @@ namespace ModuleShared
     {
         public ProvisionSettingAttribute(string Name, string Type, object Default, string Description = null, string Format = null)
         {
-            this.Name = Name;
-            this.Type = Type;
-            this.Default = Default;
         }
-
-        public string Name { get; }
-
-        public string Type { get; }
-
-        public object Default { get; }
     }
 
     [AttributeUsage(AttributeTargets.Field)]
@@ -278,10 +237,7 @@ namespace ModuleShared
     {
         public RelatedSettingAttribute(string SettingName)
         {
-            this.SettingName = SettingName;
         }
-
-        public string SettingName { get; }
     }
 
     [AttributeUsage(AttributeTargets.Field)]
@@ -289,10 +245,7 @@ namespace ModuleShared
     {
         public StoreEncryptedAttribute(bool Encrypted)
         {
-            this.Encrypted = Encrypted;
         }
-
-        public bool Encrypted { get; }
     }
 
     public interface IWebSession

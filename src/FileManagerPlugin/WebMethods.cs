@@ -361,7 +361,9 @@ namespace FileManagerPlugin
 
                     if (_settings.Security.OnlyExtractUploadableExtensionsFromArchives)
                     {
-                        zip.RemoveEntries(zip.Entries.Where(z => !z.IsDirectory && (Path.GetExtension(z.FileName) is var ext && ext.Length > 0 ? !CanUploadExtension(ext) : _settings.Security.RestrictUploadExtensions)).ToList());
+                        zip.RemoveEntries(zip.Entries
+                            .Where(z => !z.IsDirectory && (Path.GetExtension(z.FileName) is var ext && ext.Length > 0 ? !CanUploadExtension(ext) : _settings.Security.RestrictUploadExtensions))
+                            .ToList());
                     }
 
                     zip.ExtractProgress += OnExtractProgress;
