@@ -9,6 +9,7 @@ using System.Text;
 using ModuleShared;
 using Rebex.IO.FileSystem;
 using Rebex.Net.Servers;
+using Rebex.Security.Certificates;
 
 namespace FileManagerPlugin.Tests
 {
@@ -88,6 +89,10 @@ namespace FileManagerPlugin.Tests
             var without = Login(h, "bob", "secret");
             Assert.True(without.Rejected);
             Assert.Equal("2FA Required, please append a 2FA token to the end of your password.", without.Session.Messages.Single());
+
+            var publicKey = new AuthenticationEventArgs(new ServerSession("bob"), Client, "SSH-2.0-Tests", null, new PublicKeyInfo(new byte[] { 1, 2, 3 }));
+            Provider(h).AuthenticateSFTP(null, publicKey);
+            Assert.True(publicKey.Rejected);
         }
 
         [Fact]
@@ -115,6 +120,8 @@ namespace FileManagerPlugin.Tests
             var moved = fs.Move(renamed, root);
             Assert.Equal("/b.txt", moved.Path.StringPath);
             Assert.Equal("hello", h.Read("b.txt"));
+            fs.SaveContent(moved, NodeContent.CreateReadOnlyContent(new MemoryStream(Encoding.UTF8.GetBytes("hi"))));
+            Assert.Equal("hi", h.Read("b.txt"));
 
             fs.Delete(moved);
             fs.Delete(fs.GetChild("docs", root));
@@ -136,6 +143,9 @@ namespace FileManagerPlugin.Tests
             Assert.Null(fs.CreateFile(root, new FileNode("b.txt", root)));
             Assert.Null(fs.SaveContent(file, NodeContent.CreateReadOnlyContent(new MemoryStream())));
             Assert.Null(fs.GetContent(file, new NodeContentParameters()));
+            var uploadOnly = new SFTPFileSystemProvider(h.SignIn("FileManager.UploadFiles"), h.Api, new ConsoleAuditLog(), h.Log);
+            using (var stream = uploadOnly.GetContent(file, new NodeContentParameters()).GetStream())
+                Assert.False(stream.CanRead);
             Assert.Null(fs.Rename(file, "c.txt"));
             Assert.Null(fs.Move(file, root));
             fs.Delete(file);

@@ -75,7 +75,7 @@ namespace FileManagerPlugin
 
             string password;
 
-            if(twoFactorEnabled && e.Password.Length > TwoFactorKeyLen)
+            if(twoFactorEnabled && e.Password?.Length > TwoFactorKeyLen)
             {
                 twoFactorKey = e.Password.Substring(e.Password.Length - TwoFactorKeyLen, TwoFactorKeyLen);
                 password = e.Password.Substring(0, e.Password.Length - TwoFactorKeyLen);
@@ -108,7 +108,7 @@ namespace FileManagerPlugin
             }
             else if(response.Result == AuthenticationResult.Requires2FA && !twoFactorEnabled)
             {
-                if(e.Password.Length > TwoFactorKeyLen)
+                if(e.Password?.Length > TwoFactorKeyLen)
                 {
                     twoFactorKey = e.Password.Substring(e.Password.Length - TwoFactorKeyLen, TwoFactorKeyLen);
                     password = e.Password.Substring(0, e.Password.Length - TwoFactorKeyLen);

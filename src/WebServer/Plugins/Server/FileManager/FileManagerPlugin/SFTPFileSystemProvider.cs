@@ -123,7 +123,7 @@ namespace FileManagerPlugin
         protected override NodeContent GetContent(NodeBase node, NodeContentParameters contentParameters)
         {
             if (session.HasPermission(FileManagerPermissions.UploadFiles))
-                return NodeContent.CreateImmediateWriteContent(vfs.GetFile(node.Path.StringPath.Substring(1), false).Open(FileMode.OpenOrCreate, FileAccess.ReadWrite));
+                return NodeContent.CreateImmediateWriteContent(vfs.GetFile(node.Path.StringPath.Substring(1), false).Open(FileMode.OpenOrCreate, session.HasPermission(FileManagerPermissions.DownloadFiles) ? FileAccess.ReadWrite : FileAccess.Write));
             else if (session.HasPermission(FileManagerPermissions.DownloadFiles))
                 return NodeContent.CreateReadOnlyContent(vfs.GetFile(node.Path.StringPath.Substring(1), false).OpenRead());
             else
@@ -185,6 +185,7 @@ namespace FileManagerPlugin
             var fileStream = vfs.GetFile(node.Path.StringPath.Substring(1), false).OpenWrite();
             var s = content.GetStream();
             s.CopyTo(fileStream, 262144);
+            fileStream.SetLength(fileStream.Position);
             fileStream.Flush();
             fileStream.Close();
             return GetChildren(node.Parent, NodeType.File).FirstOrDefault(n => n.Name == node.Name) as FileNode;
