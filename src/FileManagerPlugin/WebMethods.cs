@@ -53,6 +53,12 @@ namespace FileManagerPlugin
         }
 
         private StringComparison PlatformPathComparer => _platform == SupportedOS.Windows ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal;
+
+        private bool IsInFolder(string FullPath, string Folder)
+        {
+            var FolderWithSeparator = Path.EndsInDirectorySeparator(Folder) ? Folder : Folder + Path.DirectorySeparatorChar;
+            return (FullPath + Path.DirectorySeparatorChar).StartsWith(FolderWithSeparator, PlatformPathComparer);
+        }
         
         private bool MayAccessFileOrPath(string FileOrPath)
         {
@@ -77,13 +83,13 @@ namespace FileManagerPlugin
             }
 
 
-            if (Info.FullName.StartsWith(BaseFolder.FullName, PlatformPathComparer))
+            if (IsInFolder(Info.FullName, BaseFolder.FullName))
             {
                 return true;
             }
 
             // Finally, check virtual directories
-            return _vds.Directories.Any(k => Info.FullName.StartsWith(k.Value.FullName, PlatformPathComparer));
+            return _vds.Directories.Any(k => IsInFolder(Info.FullName, k.Value.FullName));
         }
 
         private bool MayAccessVDSFileOrPath(string FileOrPath)
@@ -109,7 +115,7 @@ namespace FileManagerPlugin
             FileOrPath = string.Join(Path.DirectorySeparatorChar.ToString(), Segments.Skip(1));
             var Info = new FileInfo(Path.Combine(BaseDirectory.FullName, FileOrPath));
 
-            return Info.FullName.StartsWith(BaseDirectory.FullName, PlatformPathComparer);
+            return IsInFolder(Info.FullName, BaseDirectory.FullName);
         }
 
         private FileInfo GetLocalFile(string Filename, bool throwIfNotExists = false)
@@ -275,27 +281,29 @@ namespace FileManagerPlugin
                 }
             }
 
-            using (var zip = new Ionic.Zip.ZipFile(FullFile.FullName))
-            {
-                zip.SaveProgress += OnSaveProgress;
+            var zip = new Ionic.Zip.ZipFile(FullFile.FullName);
+            zip.SaveProgress += OnSaveProgress;
 
-                zip.ZipErrorAction = Ionic.Zip.ZipErrorAction.InvokeErrorEvent;
-                zip.UseZip64WhenSaving = Ionic.Zip.Zip64Option.AsNecessary;
+            zip.ZipErrorAction = Ionic.Zip.ZipErrorAction.InvokeErrorEvent;
+            zip.UseZip64WhenSaving = Ionic.Zip.Zip64Option.AsNecessary;
 
-                _ = Task.Run(() => {
-                    try
-                    {
-                        zip.AddDirectory(FullDir.FullName);
-                        zip.Save();
-                        zip.SaveProgress -= OnSaveProgress;
-                        task.End(TaskState.Completed);
-                    }
-                    catch(Exception ex)
-                    {
-                        task.End(TaskState.Failed, ex.Message);
-                    }
-                });
-            }
+            _ = Task.Run(() => {
+                try
+                {
+                    zip.AddDirectory(FullDir.FullName);
+                    zip.Save();
+                    zip.SaveProgress -= OnSaveProgress;
+                    task.End(TaskState.Completed);
+                }
+                catch(Exception ex)
+                {
+                    task.End(TaskState.Failed, ex.Message);
+                }
+                finally
+                {
+                    zip.Dispose();
+                }
+            });
 
             return task;
         }
@@ -766,6 +774,7 @@ namespace FileManagerPlugin
             }
 
             FileStream fileStream;
+            byte[] rBytes;
             lock (_openFileStreams)
             {
                 if (!_openFileStreams.TryGetValue(Filename, out var value))
@@ -779,19 +788,16 @@ namespace FileManagerPlugin
                     fileStream = value.FileStream;
                     value.LastUpdate = DateTime.UtcNow;
                 }
-            }
 
-            long remainingChunkSize = fileStream.Length - Offset;
-            int chunkSize = (int)Math.Min(ChunkSize, remainingChunkSize);
-            var rBytes = new byte[chunkSize];
-            if (fileStream.Position != Offset)
-            {
-                fileStream.Seek(Offset, SeekOrigin.Begin);
-            }
-            
-            if(fileStream.Read(rBytes, 0, chunkSize) == remainingChunkSize)
-            {
-                lock (_openFileStreams)
+                long remainingChunkSize = fileStream.Length - Offset;
+                int chunkSize = (int)Math.Min(ChunkSize, remainingChunkSize);
+                rBytes = new byte[chunkSize];
+                if (fileStream.Position != Offset)
+                {
+                    fileStream.Seek(Offset, SeekOrigin.Begin);
+                }
+
+                if(fileStream.Read(rBytes, 0, chunkSize) == remainingChunkSize)
                 {
                     fileStream.Dispose();
                     _openFileStreams.Remove(Filename);

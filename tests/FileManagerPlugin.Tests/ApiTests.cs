@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
+using System.Threading.Tasks;
 using ModuleShared;
 
 namespace FileManagerPlugin.Tests
@@ -61,6 +62,14 @@ namespace FileManagerPlugin.Tests
             Assert.Equal(B64("hello"), h.Api.ReadFileChunk("a.txt", 0, 5).Result);
             Assert.Equal(B64(" world"), h.Api.ReadFileChunk("a.txt", 5, 100).Result);
             Assert.Equal("File not found.", h.Api.ReadFileChunk("missing.txt", 0).Reason);
+
+            var numbers = string.Concat(Enumerable.Range(0, 100).Select(i => $"{i,8}"));
+            h.Write("numbers.txt", numbers);
+            Task.WaitAll(Enumerable.Range(0, 8).Select(t => Task.Factory.StartNew(() =>
+            {
+                for (int i = t; i < 5000; i++)
+                    Assert.Equal(B64($"{i % 100,8}"), h.Api.ReadFileChunk("numbers.txt", i % 100 * 8, 8).Result);
+            }, TaskCreationOptions.LongRunning)).ToArray());
         }
 
         [Fact]
@@ -264,6 +273,8 @@ namespace FileManagerPlugin.Tests
 
             File.WriteAllText(Path.Combine(h.Root, "outside.txt"), "secret");
             Assert.Null(h.Api.GetFile("../outside.txt"));
+            h.Write("../instance2/sibling.txt", "secret");
+            Assert.Null(h.Api.GetFile(Path.Combine(h.Root, "instance2", "sibling.txt")));
             Assert.Empty(h.Api.GetDirectoryListing(".."));
             Assert.False(h.Api.CreateDirectory("../escape").Status);
         }
@@ -289,6 +300,9 @@ namespace FileManagerPlugin.Tests
             Assert.Null(h.Api.GetFile("__VDS__One/../x.txt"));
             Assert.Null(vds.GetFile("One", "../x.txt"));
             Assert.Null(vds.GetDirectory("One", ".."));
+            var sibling = Directory.CreateDirectory(one.FullName + "2");
+            Assert.Null(h.Api.GetFile(Path.Combine(sibling.FullName, "f.txt")));
+            sibling.Delete();
 
             vds.RemoveAll();
             Assert.Empty(h.Listing());
