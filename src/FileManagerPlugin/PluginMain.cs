@@ -58,11 +58,11 @@ namespace FileManagerPlugin
 
         public override void Init(out WebMethodsBase APIMethods)
         {
-            var obj = new WebMethods(_settings, _tasks, _platform.OS, _log, vds);
-            APIMethods = obj;
-            vfs = obj;
+            var webMethods = new WebMethods(_settings, _tasks, _platform.OS, _log, vds);
+            APIMethods = webMethods;
+            vfs = webMethods;
             _features.RegisterFeature<IVirtualDirectoryService>(vds);
-            _features.RegisterFeature<IWSTransferHandler>(obj);
+            _features.RegisterFeature<IWSTransferHandler>(webMethods);
         }
 
         public override bool HasFrontendContent { get { return true; } }
@@ -131,14 +131,14 @@ namespace FileManagerPlugin
                     if (_platform.OS == SupportedOS.Linux)
                         AsymmetricKeyAlgorithm.Register(EllipticCurveAlgorithm.Create);
 
-                    var write = new FTPAuthProvider(_auth, _log, sessions, vfs, audit, _settings);
+                    var authProvider = new FTPAuthProvider(_auth, _log, sessions, vfs, audit, _settings);
                     var fileServer = new FileServer();
                     Rebex.Licensing.Key = "REBEX-LICENSE-KEY-PLACEHOLDER";
                     fileServer.Bind(endpoint, FileServerProtocol.Sftp);
                     fileServer.Bind(endpoint, FileServerProtocol.Shell);
 
-                    fileServer.Connecting += write.ClientConnecting;
-                    fileServer.Authentication += write.AuthenticateSFTP;
+                    fileServer.Connecting += authProvider.ClientConnecting;
+                    fileServer.Authentication += authProvider.AuthenticateSFTP;
                     fileServer.ShellCommand += Server_ShellCommand;
                     fileServer.ErrorOccurred += Server_ErrorOccurred;
 
@@ -195,23 +195,23 @@ namespace FileManagerPlugin
             {
                 case "clear":
                 case "cls":
-                    e.Action = (args, info) =>
+                    e.Action = (args, console) =>
                     {
-                        info.Clear();
+                        console.Clear();
                         return 0;
                     };
                     break;
                 case "cat":
-                    e.Action = (args, info) => HandleCat(args, info, e.Session);
+                    e.Action = (args, console) => HandleCat(args, console, e.Session);
                     break;
                 case "wget":
-                    e.Action = (args, info) => HandleWget(args, info, e.Session);
+                    e.Action = (args, console) => HandleWget(args, console, e.Session);
                     break;
                 case "md5sum":
                     e.Action = HandleMd5sum;
                     break;
                 case "unzip":
-                    e.Action = (args, info) => HandleUnzip(args, info, e.Session);
+                    e.Action = (args, console) => HandleUnzip(args, console, e.Session);
                     break;
                 case "ampinstmgr":
                     e.WriteLine("Coming soon...");
@@ -222,7 +222,7 @@ namespace FileManagerPlugin
             }
         }
 
-        private int HandleCat(string[] args, Rebex.Net.Servers.SshConsole info, Rebex.Net.Servers.ServerSession session)
+        private int HandleCat(string[] args, SshConsole console, ServerSession session)
         {
             if (!(session.Context is IWebSession ws))
                 return -1;
@@ -231,22 +231,22 @@ namespace FileManagerPlugin
 
             if (args.Length < 1)
             {
-                info.WriteLine("Filename required.");
+                console.WriteLine("Filename required.");
                 return 1;
             }
 
-            var file = vfs.GetFile(Path.Combine(info.CurrentPath.Substring(1), args.FirstOrDefault()));
+            var file = vfs.GetFile(Path.Combine(console.CurrentPath.Substring(1), args.FirstOrDefault()));
             if (file?.Exists != true)
             {
-                info.WriteLine("No such file.");
+                console.WriteLine("No such file.");
                 return 1;
             }
 
-            info.WriteLine(File.ReadAllText(file.FullName));
+            console.WriteLine(File.ReadAllText(file.FullName));
             return 0;
         }
 
-        private int HandleUnzip(string[] args, SshConsole info, ServerSession serverSession)
+        private int HandleUnzip(string[] args, SshConsole console, ServerSession serverSession)
         {
             if (!(serverSession.Context is IWebSession ws))
                 return -1;
@@ -256,33 +256,33 @@ namespace FileManagerPlugin
 
             if (args.Length < 1)
             {
-                info.WriteLine("Filename required.");
+                console.WriteLine("Filename required.");
                 return 1;
             }
 
-            var fileName = Path.Combine(info.CurrentPath.Substring(1), args.FirstOrDefault());
-            var dest = info.CurrentPath.Substring(1);
-            var t = vfs.ExtractArchive(fileName, dest);
+            var fileName = Path.Combine(console.CurrentPath.Substring(1), args.FirstOrDefault());
+            var dest = console.CurrentPath.Substring(1);
+            var result = vfs.ExtractArchive(fileName, dest);
 
-            if (t is RunningTask task)
+            if (result is RunningTask task)
             {
-                info.WriteLine($"Extracting {fileName} to {dest}...");
-                EventHandler<EventArgs> progress = (s, e) => { info.WriteLine($"Extracting: {task.ProgressPercent}%..."); };
+                console.WriteLine($"Extracting {fileName} to {dest}...");
+                EventHandler<EventArgs> progress = (s, e) => { console.WriteLine($"Extracting: {task.ProgressPercent}%..."); };
                 task.ProgressChanged += progress;
                 task.WaitForCompletionAsync().UnwrapTask();
                 task.ProgressChanged -= progress;
-                info.WriteLine("\nDone!");
+                console.WriteLine("\nDone!");
             }
-            else if (!t.Status)
+            else if (!result.Status)
             {
-                info.WriteLine("Unable to unzip: " + t.Reason);
+                console.WriteLine("Unable to unzip: " + result.Reason);
                 return 1;
             }
 
             return 0;
         }
 
-        private int HandleWget(string[] args, SshConsole info, ServerSession serverSession)
+        private int HandleWget(string[] args, SshConsole console, ServerSession serverSession)
         {
             if (!(serverSession.Context is IWebSession ws))
                 return -1;
@@ -291,46 +291,46 @@ namespace FileManagerPlugin
 
             if (args.Length < 1)
             {
-                info.WriteLine("URL required.");
+                console.WriteLine("URL required.");
                 return 1;
             }
 
             if (!Uri.TryCreate(args.FirstOrDefault(), UriKind.Absolute, out var uri))
             {
-                info.WriteLine("Invalid URI.");
+                console.WriteLine("Invalid URI.");
                 return 1;
             }
 
-            var fileName = Path.Combine(info.CurrentPath.Substring(1), uri.Segments.LastOrDefault());
+            var fileName = Path.Combine(console.CurrentPath.Substring(1), uri.Segments.LastOrDefault());
             var file = vfs.GetFile(fileName);
             if (file == null)
             {
-                info.WriteLine("Can't do that.");
+                console.WriteLine("Can't do that.");
                 return 1;
             }
 
             var task = new RunningTask();
-            info.WriteLine($"Downloading {uri} to {fileName}...");
-            EventHandler<EventArgs> progress = (s, e) => { info.WriteLine($"Downloading: {task.ProgressPercent}%..."); };
+            console.WriteLine($"Downloading {uri} to {fileName}...");
+            EventHandler<EventArgs> progress = (s, e) => { console.WriteLine($"Downloading: {task.ProgressPercent}%..."); };
             task.ProgressChanged += progress;
             Utilities.DownloadFileWithProgressAsync(uri.ToString(), file.FullName, task, true).UnwrapTask();
             task.ProgressChanged -= progress;
-            info.WriteLine("\nDone!");
+            console.WriteLine("\nDone!");
             return 0;
         }
 
-        private int HandleMd5sum(string[] args, SshConsole info)
+        private int HandleMd5sum(string[] args, SshConsole console)
         {
             if (args.Length < 1)
             {
-                info.WriteLine("Filename required.");
+                console.WriteLine("Filename required.");
                 return 1;
             }
 
-            var file = vfs.GetFile(Path.Combine(info.CurrentPath.Substring(1), args.FirstOrDefault()));
+            var file = vfs.GetFile(Path.Combine(console.CurrentPath.Substring(1), args.FirstOrDefault()));
             if (file == null)
             {
-                info.WriteLine("No such file.");
+                console.WriteLine("No such file.");
                 return 1;
             }
 
@@ -340,7 +340,7 @@ namespace FileManagerPlugin
                 {
                     string result = BitConverter.ToString(md5.ComputeHash(stream)).Replace("-", "").ToLowerInvariant();
 
-                    info.WriteLine($"{result}\t{file.Name}");
+                    console.WriteLine($"{result}\t{file.Name}");
                     return 0;
                 }
             }

@@ -953,15 +953,15 @@ namespace FileManagerPlugin
                 return ActionResult.AccessDenied;
             }
 
-            var destilation = GetFile(Path.Combine(TargetDirectory, file.Name));
-            if (destilation.Exists)
+            var destination = GetFile(Path.Combine(TargetDirectory, file.Name));
+            if (destination.Exists)
             {
                 throw new InvalidOperationException("A file with this name already exists");
             }
 
             try
             {
-                file.CopyTo(destilation.FullName);
+                file.CopyTo(destination.FullName);
                 _log.Activity($"Copied {Origin} to {TargetDirectory}");
                 return ActionResult.Success;
             }
