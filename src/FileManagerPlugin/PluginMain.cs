@@ -190,8 +190,7 @@ namespace FileManagerPlugin
 
         private void Server_ShellCommand(object sender, ShellCommandEventArgs e)
         {
-            var command = e.Command;
-            switch (command)
+            switch (e.Command)
             {
                 case "clear":
                 case "cls":

@@ -183,8 +183,7 @@ namespace FileManagerPlugin
             session.UpdateLastActivity();
             audit.AddAuditLogEntry(SFTPEvents.Upload, node.Path.StringPath);
             var fileStream = vfs.GetFile(node.Path.StringPath.Substring(1), false).OpenWrite();
-            var s = content.GetStream();
-            s.CopyTo(fileStream, 262144);
+            content.GetStream().CopyTo(fileStream, 262144);
             fileStream.SetLength(fileStream.Position);
             fileStream.Flush();
             fileStream.Close();

@@ -277,7 +277,7 @@ namespace FileManagerPlugin
             {
                 if (e.EventType == Ionic.Zip.ZipProgressEventType.Saving_AfterWriteEntry)
                 {
-                    task.ProgressPercent = (int)(((float)e.EntriesSaved / (float)e.EntriesTotal) * 100);
+                    task.ProgressPercent = (int)(((float)e.EntriesSaved / e.EntriesTotal) * 100);
                 }
             }
 
@@ -357,7 +357,7 @@ namespace FileManagerPlugin
                                 }
                                 break;
                             case Ionic.Zip.ZipProgressEventType.Extracting_EntryBytesWritten:
-                                task.ProgressPercent = (int)(((float)e.BytesTransferred / (float)e.TotalBytesToTransfer) * 100);
+                                task.ProgressPercent = (int)(((float)e.BytesTransferred / e.TotalBytesToTransfer) * 100);
                                 break;
                             case Ionic.Zip.ZipProgressEventType.Extracting_AfterExtractAll:
                                 task.ProgressPercent = 100;
