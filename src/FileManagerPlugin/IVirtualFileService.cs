@@ -11,7 +11,7 @@ namespace FileManagerPlugin
 
         ActionResult CreateArchive(string PathToArchive);
 
-        ActionResult CreateDirectory([NotNullOrEmptyAttribute()] string NewPath);
+        ActionResult CreateDirectory([NotNullOrEmpty] string NewPath);
         ActionResult ExtractArchive(string ArchivePath, string DestinationPath = null);
 
         IEnumerable<DirectoryListing> GetDirectoryListing(string Dir);
